@@ -51,7 +51,7 @@ namespace TSetup
 		{
 			if (capture)
 			{
-				if (hPWB1 != unchecked((uint)-1))
+				if (hPWB1 == unchecked((uint)-1))
 				{
 					hPWB1 = CreateFileW("PWB1:", GENERIC_READ, FILE_SHARE_BOTH, 0, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, 0);
 					if (hPWB1 != unchecked((uint)-1))
@@ -133,7 +133,7 @@ namespace TSetup
 			string sysLang = System.Convert.ToString(result, 16).PadLeft(4, '0').ToUpper();
 
 
-			string path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+			string path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
 			// When the program runs from the root folder, the directory is "\", and clearing it
 			// avoids a doubled backslash in the paths below.

@@ -123,7 +123,7 @@ namespace TSetupXMLClassCE
 					if (false == System.IO.File.Exists(path))
 					{
 						// No is there one where this program was launched from
-						directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+						directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 						path = directory + "\\TSetup.xsd";
 					}
 				}
@@ -149,7 +149,7 @@ namespace TSetupXMLClassCE
 		        // Get settings and enable on the fly validation
 		        XmlReaderSettings settings = new XmlReaderSettings();
 		        settings.Schemas = SchemaSet;
-		        settings.ValidationType = ValidationType.Auto;
+		        settings.ValidationType = ValidationType.Schema;
 		        settings.ValidationEventHandler += new ValidationEventHandler(DocumentValidate);
 
 		        // Create document and reader
@@ -687,7 +687,7 @@ namespace TSetupXMLClassCE
 					Array array = (Array)values;
 					// The first element alone picks the type: byte gives Binary, uint gives DWord
 					// (only that first value is kept), a single other value gives String, and
-					// several give a list of String Value items.
+					// several give a MultiString list of Value items.
 					if (array.GetValue(array.GetLowerBound(0)) is byte)
 					{
 						SetSubArray(xnElement, "Binary", array);
@@ -702,7 +702,7 @@ namespace TSetupXMLClassCE
 					}
 					else
 					{
-						SetSubArray(xnElement, "String", array);
+						SetSubArray(xnElement, "MultiString", array);
 					}
 				}
 				else if (values is string)
