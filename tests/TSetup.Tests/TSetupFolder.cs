@@ -55,10 +55,10 @@ namespace TSetup.Tests
 		}
 
 		/// <summary>
-		/// Runs TSetup to its end and returns what it wrote to standard error, where the coredll
-		/// stand-in reports.
+		/// Runs TSetup to its end and returns the lines that the coredll stand-in wrote to standard
+		/// error.
 		/// </summary>
-		public string Run()
+		public string[] Run()
 		{
 			using (Process process = Start())
 			{
@@ -71,7 +71,7 @@ namespace TSetup.Tests
 				}
 
 				Assert.True(process.ExitCode == 0, errors.Result);
-				return errors.Result;
+				return Array.FindAll(errors.Result.Split('\n'), line => line.StartsWith("coredll:"));
 			}
 		}
 

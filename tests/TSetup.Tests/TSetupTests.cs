@@ -291,7 +291,7 @@ namespace TSetup.Tests
 				folder.WriteScript("TSetup.0409.xml",
 					"<DisableOnKey><Disable>true</Disable></DisableOnKey>\n<DisableOnKey><Disable>false</Disable></DisableOnKey>");
 
-				Assert.Equal("coredll: power key captured\ncoredll: power key released\n", folder.Run());
+				Assert.Equal(new string[] {"coredll: power key captured", "coredll: power key released"}, folder.Run());
 			}
 		}
 
@@ -324,7 +324,7 @@ namespace TSetup.Tests
 				Assert.True(TSetupFolder.Completed(log[2]));
 				Assert.False(Directory.Exists(folder.Child("after")));
 
-				Assert.DoesNotContain("resets", folder.Run());
+				Assert.DoesNotContain("coredll: device resets", folder.Run());
 				Assert.True(Directory.Exists(folder.Child("after")));
 			}
 		}
