@@ -30,6 +30,21 @@ namespace TSetup.Tests
 			return fileName;
 		}
 
+		/// <summary>
+		/// Saves the document, loads the saved file and moves to its first command.
+		/// </summary>
+		XMLSetupDocumentCE SaveAndLoadAgain(XMLSetupDocumentCE document)
+		{
+			string saved = Path.Combine(folder, "saved.xml");
+			Assert.True(document.Save(saved));
+
+			XMLSetupDocumentCE reloaded = new XMLSetupDocumentCE();
+			Assert.True(reloaded.Load(saved));
+			Assert.Null(reloaded.ValidationErrors);
+			reloaded.GetNextCommand();
+			return reloaded;
+		}
+
 		[Fact]
 		public void LoadWalkReadSetAndSave()
 		{
@@ -64,13 +79,7 @@ namespace TSetup.Tests
 			Assert.Equal("typed", document.GetCommandParameter("Value"));
 			Assert.Null(document.GetNextCommand());
 
-			string saved = Path.Combine(folder, "saved.xml");
-			Assert.True(document.Save(saved));
-
-			XMLSetupDocumentCE reloaded = new XMLSetupDocumentCE();
-			Assert.True(reloaded.Load(saved));
-			Assert.Null(reloaded.ValidationErrors);
-			reloaded.GetNextCommand();
+			XMLSetupDocumentCE reloaded = SaveAndLoadAgain(document);
 			Assert.Equal("Success", reloaded.GetCommandParameter("Result"));
 			reloaded.GetNextCommand();
 			Assert.Equal(7u, reloaded.GetCommandElement("Value"));
@@ -87,13 +96,7 @@ namespace TSetup.Tests
 			document.SetCommandElement("Value", values);
 			Assert.Equal(values, document.GetCommandElement("Value"));
 
-			string saved = Path.Combine(folder, "saved.xml");
-			Assert.True(document.Save(saved));
-			XMLSetupDocumentCE reloaded = new XMLSetupDocumentCE();
-			Assert.True(reloaded.Load(saved));
-			Assert.Null(reloaded.ValidationErrors);
-			reloaded.GetNextCommand();
-			Assert.Equal(values, reloaded.GetCommandElement("Value"));
+			Assert.Equal(values, SaveAndLoadAgain(document).GetCommandElement("Value"));
 		}
 
 		[Fact]
