@@ -532,7 +532,7 @@ namespace TSetupXMLClassCE
 		private void SetSubElement(XmlNode xnElement, string sType, Object value)
 		{
 			XmlNode xnSubElement = null;
-			bool newElement = false ;
+			bool existingElement = false ;
 
 			if (xnElement.HasChildNodes)
 			{
@@ -541,15 +541,14 @@ namespace TSetupXMLClassCE
 					if (node.NodeType == XmlNodeType.Element)
 					{
 						xnSubElement = node;
-						// This flag means an existing element was found and reused. It is not a
-						// new one, so no append happens below.
-						newElement = true;
+						// The element found is reused, so nothing is appended below.
+						existingElement = true;
 						break;
 					}
 				}
 			}
 
-			if (false == newElement)
+			if (false == existingElement)
 			{
 				// Only used when the element had no child element. The first child element found
 				// is reused whatever its name, so sType does not rename it.
@@ -558,7 +557,7 @@ namespace TSetupXMLClassCE
 
 			SetElementText(xnSubElement, value);
 
-			if (false == newElement)
+			if (false == existingElement)
 			{
 				xnElement.AppendChild(xnSubElement);
 			}
@@ -567,7 +566,7 @@ namespace TSetupXMLClassCE
 		private void SetSubArray(XmlNode xnElement, string sType, Array array)
 		{
 			XmlNode xnSubElement = null;
-			bool newElement = false ;
+			bool existingElement = false ;
 
 			if (xnElement.HasChildNodes)
 			{
@@ -576,13 +575,13 @@ namespace TSetupXMLClassCE
 					if (node.NodeType == XmlNodeType.Element)
 					{
 						xnSubElement = node;
-						newElement = true;
+						existingElement = true;
 						break;
 					}
 				}
 			}
 
-			if (false == newElement)
+			if (false == existingElement)
 			{
 				xnSubElement = m_Document.CreateElement(sType, xnElement.NamespaceURI);
 			}
@@ -616,7 +615,7 @@ namespace TSetupXMLClassCE
 				xnSubElement.AppendChild(xnItemElement);
 			}
 
-			if (false == newElement)
+			if (false == existingElement)
 			{
 				xnElement.AppendChild(xnSubElement);
 			}
@@ -635,7 +634,7 @@ namespace TSetupXMLClassCE
 
 			XmlNode xnElement = null;
 
-			bool newElement = false;
+			bool existingElement = false;
 			bool dataElement = false;
 
 			if (xnCommandXml.HasChildNodes)
@@ -645,14 +644,13 @@ namespace TSetupXMLClassCE
 					if (node.Name == name)
 					{
 						xnElement = node;
-						// True means the named element already exists and is edited in place.
-						newElement = true;
+						existingElement = true;
 						break;
 					}
 				}
 			}
 
-			if (false == newElement)
+			if (false == existingElement)
 			{
 				xnElement = m_Document.CreateElement(name, xnCommandXml.NamespaceURI);
 				// A newly created element gets typed children only when the value is an array. A
@@ -718,7 +716,7 @@ namespace TSetupXMLClassCE
 
 			// A typed element with an empty array, or a value that is neither a string nor a uint,
 			// still gets appended here, but with no content.
-			if (false == newElement)
+			if (false == existingElement)
 			{
 				xnCommandXml.AppendChild(xnElement);
 			}
@@ -753,15 +751,15 @@ namespace TSetupXMLClassCE
     									// command, each one after the previous, so they keep their
     									// order. Requires the enumerator to be positioned on a
     									// command.
-    									XmlNode newNode = GetCurrentCommandNode();
+    									XmlNode previousNode = GetCurrentCommandNode();
     
     									foreach (XmlNode cmdNode in node.ChildNodes)
     									{
     										// The nodes are imported with deep copy, so they
     										// belong to m_Document and can be inserted into it.
-    										XmlNode tempertNode = m_Document.ImportNode(cmdNode, true);
-    										newNode.ParentNode.InsertAfter(tempertNode, newNode);
-    										newNode = tempertNode;
+    										XmlNode importedNode = m_Document.ImportNode(cmdNode, true);
+    										previousNode.ParentNode.InsertAfter(importedNode, previousNode);
+    										previousNode = importedNode;
     									}
 
     									// Only the first CommandList that has children is merged.
