@@ -268,7 +268,7 @@ namespace TSetup
 				}
 			}
 
-			return SetupDocument != null ? true : false;
+			return SetupDocument != null;
 		}
 
 		public void Run()
@@ -1075,10 +1075,10 @@ namespace TSetup
 				// mains power. When BatLowLevel is at or below RequireACLevel, the continue branch
 				// can never be reached.
 				byte acLevel = 100;
-				string s = SetupDocument.GetCommandParameter("RequireACLevel");
+				string acLevelString = SetupDocument.GetCommandParameter("RequireACLevel");
 
 				byte batLowLevel = 100;
-				string s1 = SetupDocument.GetCommandParameter("BatLowLevel");
+				string batLowLevelString = SetupDocument.GetCommandParameter("BatLowLevel");
 
 				string batLowText = SetupDocument.GetCommandParameter("BatLowMessage");
 
@@ -1091,11 +1091,11 @@ namespace TSetup
 
 				try
 				{
-					if (s != null)
-						acLevel = Byte.Parse(s);
+					if (acLevelString != null)
+						acLevel = Byte.Parse(acLevelString);
 
-					if (s1 != null)
-						batLowLevel = Byte.Parse(s1);
+					if (batLowLevelString != null)
+						batLowLevel = Byte.Parse(batLowLevelString);
 				}
 				catch(Exception e)
 				{
