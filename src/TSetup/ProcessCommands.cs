@@ -125,9 +125,10 @@ namespace TSetup
 
 		public bool init()
 		{
-			// When the value is missing, Int32.MinValue is used, so the name becomes
+			// When the value is missing, Int32.MinValue is used, and GetValue gives null when the
+			// MUI key itself is missing, so the same default stands in for it. The name then becomes
 			// "TSetup.80000000.xml". That file is unlikely to exist, so the 0409 fallback is used.
-			int result = (int)Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\MUI", "SysLang", Int32.MinValue);
+			int result = (int)(Microsoft.Win32.Registry.GetValue("HKEY_LOCAL_MACHINE\\MUI", "SysLang", Int32.MinValue) ?? Int32.MinValue);
 			// The language id is written as four uppercase hex digits. For example, 1033 becomes
 			// "0409".
 			string sysLang = System.Convert.ToString(result, 16).PadLeft(4, '0').ToUpper();
@@ -982,7 +983,9 @@ namespace TSetup
 			string[] files = null;
 			string dir = "";
 
-			if (File.Exists(s))
+			if (s == null)
+				result = "Error-missing parameter.";
+			else if (File.Exists(s))
 			{
 				files = new string[1];
 				files[0] = s;
